@@ -69,6 +69,8 @@ namespace UnityEngine.UI
             {
                 this.value = value ?? "";
                 if (textComponent != null) textComponent.text = this.value;
+                // The placeholder shows only while the field is empty.
+                if (placeholder != null) placeholder.gameObject.SetActive(this.value.Length == 0);
             }
         }
 
