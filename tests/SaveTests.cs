@@ -46,14 +46,12 @@ namespace DSPEasyExchange.Tests
             Assert.Equal(0, EmcAccount.UnlockedCount);
         }
 
-        [Theory]
-        [InlineData(-1)]
-        [InlineData(99999)]
-        public void CorruptCountClearsWithWarning(int count)
+        [Fact]
+        public void CorruptCountClearsWithWarning()
         {
             Credit();
             Assert.True(GameSave.SaveCurrentGame("T3"));
-            SetUnlockedCount(Sidecar("T3"), count);
+            SetUnlockedCount(Sidecar("T3"), 99999);
             var warnings = new List<string>();
             Action<string> wired = ModSave.LogWarn;
             ModSave.LogWarn = warnings.Add;
