@@ -22,7 +22,7 @@ namespace DSPEasyExchange.Tests
             Assert.True(EmcAccount.Persisted);
             Assert.True(Harmony.HasAnyPatches(Plugin.PluginGuid));
 
-            ConfigEntryBackup backup = new ConfigEntryBackup();
+            StartBackup backup = new StartBackup();
             File.WriteAllText(cfg, text.Replace("面板热键 = K", "面板热键 = J").Replace("基价倍率 = 1", "基价倍率 = -2"));
             // A second start of the plugin reads the edited file, as the next game start would.
             var restart = new GameObject("restart");
@@ -41,7 +41,7 @@ namespace DSPEasyExchange.Tests
         }
 
         /// <summary>Puts back what the second start replaced: the settings, and one set of patches.</summary>
-        sealed class ConfigEntryBackup
+        sealed class StartBackup
         {
             readonly BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut> hotkey = Plugin.PanelHotkey;
             readonly float scale = EmcPricing.PriceScale;

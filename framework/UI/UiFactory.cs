@@ -78,9 +78,8 @@ namespace DSPEasy.Framework.UI
         /// <summary>新建一个输入框：深色底、输入文字和灰色占位提示。</summary>
         public static InputField MakeInputField(string name, Transform parent, float x, float y, float w, float h, string placeholder, int fontSize)
         {
-            RectTransform rt = Place(NewRect(name, parent, w, h), x, y, w, h);
-            Image bg = rt.gameObject.AddComponent<Image>();
-            bg.color = FieldColor;
+            Image bg = MakeImage(name, parent, x, y, w, h, FieldColor, null);
+            var rt = (RectTransform)bg.transform;
             // Both texts keep a 6 px inset so typed digits do not touch the field's edge.
             Text text = MakeText("Text", rt, 6f, 0f, w - 12f, h, fontSize, TextAnchor.MiddleLeft);
             Text hint = MakeText("Placeholder", rt, 6f, 0f, w - 12f, h, fontSize, TextAnchor.MiddleLeft);
@@ -99,9 +98,8 @@ namespace DSPEasy.Framework.UI
         /// </summary>
         public static Text MakeButton(string name, Transform parent, float x, float y, float w, float h, string label, Action onClick)
         {
-            RectTransform rt = Place(NewRect(name, parent, w, h), x, y, w, h);
-            Image bg = rt.gameObject.AddComponent<Image>();
-            bg.color = ButtonColor;
+            Image bg = MakeImage(name, parent, x, y, w, h, ButtonColor, null);
+            var rt = (RectTransform)bg.transform;
             Button button = rt.gameObject.AddComponent<Button>();
             // The Image is the target graphic, so callers recolour a button through targetGraphic.
             button.targetGraphic = bg;
