@@ -75,9 +75,12 @@ namespace DSPEasyExchange.Tests
             Assert.DoesNotContain("木材", screen);
             Run("click Content0/Row0");
             Assert.Equal(50, Me.package.GetItemCount(1001));
-            Run("shift-click Content0/Row0");
+            // A count changed while the panel is closed is what a reopened row sells.
+            Run("click Close");
+            Me.TryAddItemToPackage(1001, 100, 0, false);
+            Run("press K", "shift-click Content0/Row0");
             Assert.Equal(0, Me.package.GetItemCount(1001));
-            Assert.Equal(150 * Price(1001), EmcAccount.Balance);
+            Assert.Equal(250 * Price(1001), EmcAccount.Balance);
             Run("click Mode");
         }
 

@@ -661,9 +661,10 @@ namespace DSPEasyExchange.UI
 
         void FillColumn(Column col, List<int> ids, Dictionary<int, int> held)
         {
-            // Rows are reused only when the ids match in the same order. Any difference rebuilds
-            // the whole column.
-            bool sameList = col.items.Count == ids.Count;
+            // Rows are reused only in buy mode and when the ids match in the same order. Any
+            // difference rebuilds the whole column. In sell mode each row's click handler captures
+            // its held count, so the column is always rebuilt.
+            bool sameList = !sellMode && col.items.Count == ids.Count;
             if (sameList)
             {
                 for (int i = 0; i < ids.Count; i++)
@@ -718,8 +719,7 @@ namespace DSPEasyExchange.UI
             long price = EmcPricing.Table.Get(itemId);
             // In sell mode every row is drawn as affordable.
             bool affordable = sellMode || EmcAccount.CanAfford(price);
-            // The name colour uses any positive GridIndex, which is a wider test than IsBuilding.
-            bool isBuilding = proto != null && proto.GridIndex > 0;
+            bool isBuilding = IsBuilding(itemId);
             Text[] texts = row.GetComponentsInChildren<Text>(true);
             for (int i = 0; i < texts.Length; i++)
             {
