@@ -143,6 +143,12 @@ namespace DSPEasyExchange.UI
             {
                 return;
             }
+            // Held counts may have changed while the panel was closed, and each sell-mode row's
+            // click handler captures its count, so those rows are rebuilt rather than restyled.
+            if (sellMode)
+            {
+                RebuildRows();
+            }
             // Refresh runs before showing the panel so the first visible frame already has current
             // data.
             Refresh();
@@ -661,10 +667,9 @@ namespace DSPEasyExchange.UI
 
         void FillColumn(Column col, List<int> ids, Dictionary<int, int> held)
         {
-            // Rows are reused only in buy mode and when the ids match in the same order. Any
-            // difference rebuilds the whole column. In sell mode each row's click handler captures
-            // its held count, so the column is always rebuilt.
-            bool sameList = !sellMode && col.items.Count == ids.Count;
+            // Rows are reused only when the ids match in the same order. Any difference rebuilds
+            // the whole column.
+            bool sameList = col.items.Count == ids.Count;
             if (sameList)
             {
                 for (int i = 0; i < ids.Count; i++)
