@@ -86,11 +86,11 @@ namespace DSPEasyExchange.Trade
             // Credit follows the drop in the held count, not the requested count, so the player is
             // paid only for what actually left the hand.
             p.UseHandItems(count, out _);
-            int awayAfter = p.inhandItemCount;
-            int took = count - awayAfter;
+            int heldAfter = p.inhandItemCount;
+            int took = count - heldAfter;
             // If the count did not drop but the hand is now empty, the whole held amount is
             // treated as taken.
-            if (took <= 0 && awayAfter == 0) took = count;
+            if (took <= 0 && heldAfter == 0) took = count;
             if (took <= 0) return TradeResult.Fail("手上物品没有取走，回收失败");
 
             // took is int and emcPerItem is long, so the product is computed in long: 3 items at

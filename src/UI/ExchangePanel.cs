@@ -57,8 +57,8 @@ namespace DSPEasyExchange.UI
         /// -1 forces RefreshLive to write the text on the first frame, because a real count of -1
         /// never occurs.
         /// </summary>
-        long lastSandText = -1;
-        long lastBalanceText = -1;
+        long lastSandShown = -1;
+        long lastBalanceShown = -1;
         InputField countField;
         Button buyButton;
         int selectedItem;
@@ -528,14 +528,14 @@ namespace DSPEasyExchange.UI
                 return;
             }
             // The last shown values are cached so the strings are not rebuilt every frame.
-            if (balanceText != null && EmcAccount.Balance != lastBalanceText)
+            if (balanceText != null && EmcAccount.Balance != lastBalanceShown)
             {
-                lastBalanceText = EmcAccount.Balance;
+                lastBalanceShown = EmcAccount.Balance;
                 balanceText.text = "余额：" + EmcAccount.BalanceText + " EMC";
             }
-            if (sandText != null && player.sandCount != lastSandText)
+            if (sandText != null && player.sandCount != lastSandShown)
             {
-                lastSandText = player.sandCount;
+                lastSandShown = player.sandCount;
                 // The sand-to-EMC rate shown here is hard-coded as 100 sand per EMC.
                 sandText.text = "沙土：" + player.sandCount.ToString("#,0") + "（每 " + 100 + " 沙土 = 1 EMC）";
             }
