@@ -143,7 +143,7 @@ namespace DSPEasyExchange.Trade
         /// Upper bound on the stored count, read before allocating the list so a corrupt count
         /// cannot trigger a huge allocation; it matches the id range BuyableItems scans.
         /// </summary>
-        private const int MaxUnlocked = 12000;
+        internal const int MaxUnlocked = 12000;
 
         public string Id => ChunkId;
         public int Version => 1;

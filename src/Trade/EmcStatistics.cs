@@ -150,7 +150,7 @@ namespace DSPEasyExchange.Trade
                     cost += emc * n;
                     // This guard catches overflow (a negative sum) and an oversized total; such a
                     // recipe counts as incomplete rather than cheapest.
-                    if (cost < 0 || cost > 144115188075855871L) { complete = false; break; } // 单条配方已到硬上限
+                    if (cost < 0 || cost > EmcUnit.MaxMilli) { complete = false; break; } // 单条配方已到硬上限
                 }
                 if (!complete) continue;
                 // Strictly less than, so on equal cost the recipe with the lower index wins.

@@ -300,7 +300,7 @@ namespace DSPEasyExchange.Trade
             {
                 // The scan covers ids 1 to 11999, the same range as the unlock cap in
                 // EmcAccountChunk.
-                for (int id = 1; id < 12000; id++)
+                for (int id = 1; id < EmcAccountChunk.MaxUnlocked; id++)
                 {
                     if (!table.IsPriced(id)) continue;
                     if (!table.IsTradeable(id)) continue;

@@ -361,8 +361,8 @@ namespace DSPEasyExchange.UI
                 Warn("EMC 不足：现有 " + EmcAccount.BalanceText);
                 return 0;
             }
-            // Item 1099 is not limited by free inventory space.
-            long byRoom = itemId == 1099 ? byMoney : FreeSpaceFor(itemId);
+            // Sand is not limited by free inventory space.
+            long byRoom = itemId == EmcPricing.SandItemId ? byMoney : FreeSpaceFor(itemId);
             long count = Math.Min(byMoney, byRoom);
             if (count <= 0)
             {
@@ -537,7 +537,7 @@ namespace DSPEasyExchange.UI
             {
                 lastSandShown = player.sandCount;
                 // The sand-to-EMC rate shown here is hard-coded as 100 sand per EMC.
-                sandText.text = "沙土：" + player.sandCount.ToString("#,0") + "（每 " + 100 + " 沙土 = 1 EMC）";
+                sandText.text = "沙土：" + player.sandCount.ToString("#,0") + "（每 100 沙土 = 1 EMC）";
             }
             RefreshBuyButton();
         }
