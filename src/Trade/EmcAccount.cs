@@ -39,12 +39,12 @@ namespace DSPEasyExchange.Trade
             registered = true;
             try
             {
-                DSPEasy.Framework.Save.ModSave.Register(SaveNamespace, new EmcAccountChunk());
+                ModSave.Register(SaveNamespace, new EmcAccountChunk());
                 Persisted = true;
             }
             catch (Exception e)
             {
-                DSPEasy.Framework.Save.ModSave.LogWarn("[EMC] 注册旁车块 EMC1 失败，本局账户不会落盘：" + e.Message);
+                ModSave.LogWarn("[EMC] 注册旁车块 EMC1 失败，本局账户不会落盘：" + e.Message);
             }
         }
 
@@ -134,7 +134,7 @@ namespace DSPEasyExchange.Trade
     ///   int32  已解锁物品条数
     ///   int32[已解锁物品条数]  已解锁物品 ID 列表，升序
     /// </summary>
-    internal sealed class EmcAccountChunk : DSPEasy.Framework.Save.IModSaveChunk
+    internal sealed class EmcAccountChunk : IModSaveChunk
     {
         /// <summary>块 id。</summary>
         public const string ChunkId = "EMC1";

@@ -127,7 +127,7 @@ namespace DSPEasyExchange.Trade
             // Selling more than is held is refused outright rather than selling only part.
             if (have < count) return TradeResult.Fail("背包里只有 " + have + " 个「" + ItemName(itemId) + "」");
 
-            int taken = p.package.TakeItem(itemId, count, out int inc);
+            int taken = p.package.TakeItem(itemId, count, out _);
             if (taken <= 0) return TradeResult.Fail("没有从背包里取出物品");
 
             // Credit uses the count TakeItem returned, which may be below the count requested.
